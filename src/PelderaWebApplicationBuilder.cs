@@ -29,6 +29,7 @@ using Peldera.Logging.Formatters;
 using Microsoft.Extensions.Configuration;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using ConfigurationProvider = Peldera.Infra.ConfigurationProvider;
 
 namespace Peldera.MicroserviceCommunication.Registration;
 
@@ -344,7 +345,7 @@ public static class PelderaWebApplicationBuilder
                         options.Filter = httpContext =>
                         {
                             return !httpContext.Request.Path.StartsWithSegments("/health") &&
-                                   !httpContext.Request.Path.StartsWithSegments("/_monitoring/");
+                                   !httpContext.Request.Path.StartsWithSegments("/_monitoring");
                         };
                     }) 
                     .AddHttpClientInstrumentation();

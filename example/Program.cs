@@ -1,0 +1,29 @@
+using Peldera.MicroserviceCommunication.Mvc;
+using Peldera.MicroserviceCommunication.Mvc.Auth;
+using Peldera.MicroserviceCommunication.Mvc.Configuration;
+using Peldera.MicroserviceCommunication.Mvc.RequestContext;
+using Peldera.MicroserviceCommunication.Registration;
+
+var app = PelderaWebApplicationBuilder.Create(args).Build();
+var settings = app.Services.GetRequiredService<PelderaMicroserviceConfiguration>();
+
+// The library's IExceptionHandler answers; the empty branch only satisfies the middleware's setup check.
+app.UseExceptionHandler(_ => { });
+if (settings.EnableResponseCompression)
+{
+    app.UseResponseCompression();
+}
+if (settings.EnableOpenApi)
+{
+    app.UseSwagger();
+}
+app.UseMiddleware<SecurityHeadersMiddleware>();
+app.UseMiddleware<RequestContextMiddleware>();
+app.UseMiddleware<LogContextEnrichmentMiddleware>();
+app.UseMiddleware<ApmContextEnrichmentMiddleware>();
+app.UseWhen(context => context.Request.Path.StartsWithSegments("/api"), api => api.UseMiddleware<AuthenticationMiddleware>());
+
+app.MapHealthChecks("/health");
+app.MapGet("/api/hello", () => $"Hello from {settings.ServiceName}");
+
+app.Run();

@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.ApiClient.Internals;
+
+public interface IRestSharpClientCreator;
+
+public class RestSharpClientCreator : IRestSharpClientCreator;

@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.ApiClient;
+
+public interface IMicroserviceRestClient;
+
+public class MicroserviceRestClient : IMicroserviceRestClient;

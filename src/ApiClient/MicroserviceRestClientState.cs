@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.ApiClient;
+
+public interface IMicroserviceRestClientState;
+
+public class MicroserviceRestClientState : IMicroserviceRestClientState;

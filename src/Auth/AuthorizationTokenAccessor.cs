@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.Auth;
+
+public interface IAuthorizationTokenAccessor;
+
+public class AuthorizationTokenAccessor : IAuthorizationTokenAccessor;

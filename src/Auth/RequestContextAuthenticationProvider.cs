@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.Auth;
+
+public interface ICurrentAuthenticationProvider;
+
+public class RequestContextAuthenticationProvider : ICurrentAuthenticationProvider;

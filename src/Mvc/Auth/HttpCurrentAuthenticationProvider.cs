@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.Mvc.Auth;
+
+public interface IHttpCurrentAuthenticationProvider;
+
+public class HttpCurrentAuthenticationProvider : IHttpCurrentAuthenticationProvider;

@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.Mvc.RequestContext;
+
+public interface ICurrentTenantDimensionsProvider;
+
+public class CurrentTenantDimensionsProvider : ICurrentTenantDimensionsProvider;

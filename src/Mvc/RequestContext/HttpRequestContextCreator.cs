@@ -1,0 +1,5 @@
+namespace Peldera.MicroserviceCommunication.Mvc.RequestContext;
+
+public interface IHttpRequestContextCreator;
+
+public class HttpRequestContextCreator : IHttpRequestContextCreator;
