@@ -12,7 +12,7 @@ using Peldera.MicroserviceCommunication.ApiClient;
 using Peldera.MicroserviceCommunication.Configuration;
 using Peldera.MicroserviceCommunication.Mvc.Configuration;
 using Peldera.MicroserviceCommunication.Mvc.ErrorHandling;
-using Peldera.MicroserviceCommunication.Registration;
+using static Peldera.MicroserviceCommunication.Registration.PelderaWebApplicationBuilder;
 
 namespace Peldera.MicroserviceCommunication.Tests;
 
@@ -22,7 +22,7 @@ public class BuilderTests
     public async Task Create_BindsSettings_AnswersHealth_AndLogsServiceNameAndVersion()
     {
         using var console = new ConsoleCapture();
-        await using var app = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create(["--ServiceName=Orders", "--Version=2.1.0"]));
+        await using var app = await TestApp.StartAsync(Create(["--ServiceName=Orders", "--Version=2.1.0"]));
 
         Assert.Equal("Orders", app.Services.GetRequiredService<PelderaMicroserviceConfiguration>().ServiceName);
         Assert.Equal("Healthy", await app.GetTestClient().GetStringAsync("/health"));
@@ -34,7 +34,7 @@ public class BuilderTests
     [InlineData(false)]
     public async Task OpenApiDocument_FollowsSetting(bool enabled)
     {
-        await using var app = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create([$"--EnableOpenApi={enabled}", "--ServiceName=Orders"]));
+        await using var app = await TestApp.StartAsync(Create([$"--EnableOpenApi={enabled}", "--ServiceName=Orders"]));
 
         var response = await app.GetTestClient().GetAsync("/swagger/openapi/swagger.json");
 
@@ -47,7 +47,7 @@ public class BuilderTests
     [InlineData(false)]
     public async Task ResponseCompression_FollowsSetting(bool enabled)
     {
-        await using var app = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create([$"--EnableResponseCompression={enabled}"]));
+        await using var app = await TestApp.StartAsync(Create([$"--EnableResponseCompression={enabled}"]));
         var request = new HttpRequestMessage(HttpMethod.Get, "/text");
         request.Headers.AcceptEncoding.ParseAdd("gzip");
 
@@ -60,7 +60,7 @@ public class BuilderTests
     public async Task OpenTelemetry_TracesRequestsButNotProbes_AndNeedsAnEndpoint()
     {
         var spans = new List<Activity>();
-        await using (var app = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create(
+        await using (var app = await TestApp.StartAsync(Create(
             ["--EnableOtel=true", "--OTEL_EXPORTER_OTLP_ENDPOINT=127.0.0.1:4317", "--ServiceName=Orders"],
             tracingConfigureDelegate: tracing => tracing.AddInMemoryExporter(spans))))
         {
@@ -72,14 +72,14 @@ public class BuilderTests
         }
         Assert.Equal(["/text"], spans.Select(span => span.GetTagItem("url.path")));
 
-        await using var withoutEndpoint = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create(["--EnableOtel=true"]));
+        await using var withoutEndpoint = await TestApp.StartAsync(Create(["--EnableOtel=true"]));
         Assert.Null(withoutEndpoint.Services.GetService<TracerProvider>());
     }
 
     [Fact]
     public async Task HealthProbe_ExitsZeroOnlyWhileTheServiceAnswers()
     {
-        await using var app = PelderaWebApplicationBuilder.Create(["--urls", "http://127.0.0.1:0"]).Build();
+        await using var app = Create(["--urls", "http://127.0.0.1:0"]).Build();
         app.MapHealthChecks("/health");
         await app.StartAsync();
         var port = new Uri(app.Urls.First()).Port.ToString();
@@ -103,7 +103,7 @@ public class BuilderTests
     public async Task CreateWithAutofac_ResolvesDelegateRegistrationsBesideLibraryServices()
     {
 #pragma warning disable CS0618
-        var builder = PelderaWebApplicationBuilder.CreateWithAutofac([], container => container.RegisterType<Marker>());
+        var builder = CreateWithAutofac([], container => container.RegisterType<Marker>());
 #pragma warning restore CS0618
         await using var app = builder.Build();
 
@@ -114,7 +114,7 @@ public class BuilderTests
     [Fact]
     public void TestingRegistrations_ResolveEveryCommunicationService()
     {
-        using var host = PelderaWebApplicationBuilder.CreateTestingHostWithAutofac(_ => { }).Build();
+        using var host = CreateTestingHostWithAutofac(_ => { }).Build();
         var testing = new ServiceCollection().RegisterTestingDependencies().BuildServiceProvider();
 
         foreach (var registration in new ServiceCollection().RegisterMicroserviceCommunication())
@@ -129,7 +129,7 @@ public class BuilderTests
     public async Task ThrowingEndpoint_AnswersProblemDetails_AndLogsTheError()
     {
         using var console = new ConsoleCapture();
-        await using var app = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create([]));
+        await using var app = await TestApp.StartAsync(Create([]));
 
         var response = await app.GetTestClient().GetAsync("/boom");
 
@@ -151,7 +151,7 @@ public class BuilderTests
     [Fact]
     public async Task AdditionalExceptionHandler_RunsFirst_AndDefaultHandlerIsNotAddedTwice()
     {
-        await using var app = await TestApp.StartAsync(PelderaWebApplicationBuilder.Create([],
+        await using var app = await TestApp.StartAsync(Create([],
             services => services.AddExceptionHandler<TeapotHandler>().AddExceptionHandler<DefaultExceptionHandler>()));
 
         Assert.Equal((HttpStatusCode)418, (await app.GetTestClient().GetAsync("/boom")).StatusCode);
@@ -162,13 +162,7 @@ public class BuilderTests
     public void LoadFromEnvironmentVariables_BindsOntoTheImplementingClass()
     {
         Environment.SetEnvironmentVariable("BaseUrl", "http://localhost:5999/");
-        try
-        {
-            Assert.Equal("http://localhost:5999/", ConfigurationProvider.LoadFromEnvironmentVariables<IMicroserviceCommunicationConfiguration>().BaseUrl);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BaseUrl", null);
-        }
+        Assert.Equal("http://localhost:5999/", ConfigurationProvider.LoadFromEnvironmentVariables<IMicroserviceCommunicationConfiguration>().BaseUrl);
+        Environment.SetEnvironmentVariable("BaseUrl", null);
     }
 }

@@ -49,21 +49,18 @@ internal sealed class ConsoleCapture : IDisposable
 
     public async Task<string> WaitForLineAsync(string text)
     {
-        for (var attempt = 0; attempt < 50; attempt++)
+        for (var attempt = 0; attempt < 50; attempt++, await Task.Delay(100))
         {
-            string[] lines;
             lock (Console.Out)
             {
-                lines = writer.ToString().Split('\n');
+                var line = writer.ToString().Split('\n').FirstOrDefault(l => l.Contains(text));
+                if (line != null)
+                {
+                    return line;
+                }
             }
-            var line = lines.FirstOrDefault(l => l.Contains(text));
-            if (line != null)
-            {
-                return line;
-            }
-            await Task.Delay(100);
         }
-        throw new Xunit.Sdk.XunitException($"No console line contains {text}");
+        throw new TimeoutException($"No console line contains {text}");
     }
 
     public void Dispose() => Console.SetOut(original);

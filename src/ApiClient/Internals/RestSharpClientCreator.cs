@@ -1,5 +1,16 @@
+using RestSharp;
+
 namespace Peldera.MicroserviceCommunication.ApiClient.Internals;
 
-public interface IRestSharpClientCreator;
+public interface IRestSharpClientCreator
+{
+    RestClient Create(string baseUrl);
+}
 
-public class RestSharpClientCreator : IRestSharpClientCreator;
+public class RestSharpClientCreator : IRestSharpClientCreator
+{
+    public RestClient Create(string baseUrl)
+    {
+        return new RestClient(baseUrl);
+    }
+}

@@ -1,11 +1,20 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 namespace Peldera.MicroserviceCommunication.Mvc.RequestContext;
 
-public class LogContextEnrichmentMiddleware : IMiddleware
+public class LogContextEnrichmentMiddleware(IRequestContextAccessor requestContextAccessor, ILogger<LogContextEnrichmentMiddleware> logger) : IMiddleware
 {
-    public Task InvokeAsync(HttpContext context, RequestDelegate next)
+    public async Task InvokeAsync(HttpContext context, RequestDelegate next)
     {
-        return next(context);
+        var requestContext = requestContextAccessor.Current;
+        using (logger.BeginScope(new Dictionary<string, object?>
+               {
+                   ["CorrelationId"] = requestContext?.CorrelationId,
+                   ["TenantId"] = requestContext?.TenantId
+               }))
+        {
+            await next(context);
+        }
     }
 }

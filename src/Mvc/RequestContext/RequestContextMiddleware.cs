@@ -2,10 +2,12 @@ using Microsoft.AspNetCore.Http;
 
 namespace Peldera.MicroserviceCommunication.Mvc.RequestContext;
 
-public class RequestContextMiddleware : IMiddleware
+public class RequestContextMiddleware(IHttpRequestContextCreator requestContextCreator, IRequestContextAccessor requestContextAccessor) : IMiddleware
 {
-    public Task InvokeAsync(HttpContext context, RequestDelegate next)
+    public async Task InvokeAsync(HttpContext context, RequestDelegate next)
     {
-        return next(context);
+        // Set inside an async method, the context flows to the rest of this request only.
+        requestContextAccessor.Current = requestContextCreator.Create(context);
+        await next(context);
     }
 }
