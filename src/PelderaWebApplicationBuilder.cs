@@ -171,7 +171,7 @@ public static class PelderaWebApplicationBuilder
             try
             {
                 Console.WriteLine("Running health check.");
-                Console.WriteLine($"Command line arguments: " + string.Join(" ", args));
+                Console.WriteLine("Command line arguments: " + string.Join(" ", args));
                 
                 // The value after the first "healthcheck" is the target; if "healthcheck" is the
                 // last argument this index is past the end and the resulting exception is caught
